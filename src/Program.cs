@@ -10,7 +10,7 @@ namespace SBPC3
         static void Main(string[] args)
         {
             // QR mode expects args[1] as the text to encode and args[2] as the output path.
-            if (args[0] == "QR")
+            if (args.Length > 0 && args[0] == "QR")
             {
                 string asci = sbpqrcoder(args[1]);
                 string cpath = args[2];
@@ -70,7 +70,7 @@ namespace SBPC3
                                 {
                                     using (var zlibStream = new ZlibStream(outStream, Ionic.Zlib.CompressionMode.Compress, Ionic.Zlib.CompressionLevel.BestCompression))
                                     zlibStream.Write(Encoding.Default.GetBytes(xml), 0, Encoding.Default.GetBytes(xml).Length);
-                                    // compressedBytes is used only for its length in the header;
+                                    // compressedBytes is used only for its checksum and length in the header;
                                     // the data that lands in the file is compressed again through
                                     // ds with the same input and level.
                                     compressedBytes = outStream.ToArray();
@@ -85,7 +85,7 @@ namespace SBPC3
                                         // written through ds, so it comes ahead of the compressed
                                         // bytes.
                                         fs.Write(Encoding.Default.GetBytes(Zlibheader), 0, Encoding.Default.GetBytes(Zlibheader).Length);
-                                        fs.Write(BitConverter.GetBytes((new ZlibCodec(Ionic.Zlib.CompressionMode.Compress)).Adler32), 0, 4);
+                                        fs.Write(BitConverter.GetBytes(Adler.Adler32(1, compressedBytes, 0, compressedBytes.Length)), 0, 4);
                                         // Only the low four bytes of the original file length are
                                         // written, keeping the header at 60 bytes.
                                         fs.Write(BitConverter.GetBytes((long)xmllen), 0, 4);
