@@ -59,9 +59,7 @@ namespace SBPC3.Tests
             Assert.Equal(Header, Encoding.ASCII.GetString(packed, 0, 48));
             Assert.Equal(plainLength, BitConverter.ToInt32(packed, 52));
             Assert.Equal(packed.Length - 60, BitConverter.ToInt32(packed, 56));
-            uint a = 1, b = 0;
-            foreach (byte x in packed.Skip(60)) { a = (a + x) % 65521; b = (b + a) % 65521; }
-            Assert.Equal(b << 16 | a, BitConverter.ToUInt32(packed, 48));
+            Assert.Equal(Ionic.Zlib.Adler.Adler32(1, packed, 60, packed.Length - 60), BitConverter.ToUInt32(packed, 48));
             using (var zlib = new ZLibStream(new MemoryStream(packed, 60, packed.Length - 60), CompressionMode.Decompress))
             using (var reader = new StreamReader(zlib, Encoding.UTF8))
                 Assert.Equal(Text, reader.ReadToEnd());
