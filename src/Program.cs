@@ -88,8 +88,8 @@ namespace SBPC3
                                         fs.Write(BitConverter.GetBytes(Adler.Adler32(1, compressedBytes, 0, compressedBytes.Length)), 0, 4);
                                         // Only the low four bytes of the original file length are
                                         // written, keeping the header at 60 bytes.
-                                        fs.Write(BitConverter.GetBytes((long)xmllen), 0, 4);
-                                        fs.Write(BitConverter.GetBytes((int)compressedBytes.Length), 0, 4);
+                                        fs.Write(BitConverter.GetBytes(xmllen), 0, 4);
+                                        fs.Write(BitConverter.GetBytes(compressedBytes.Length), 0, 4);
                                         ds.Write(Encoding.Default.GetBytes(xml), 0, Encoding.Default.GetBytes(xml).Length);
                                         string installmessage = "该文件由SmartBatchPlot（SBP）CAD批量打印软件生成，可以删除。";
                                         System.IO.File.WriteAllText(filepath + "TEM", installmessage, Encoding.UTF8);
@@ -115,8 +115,7 @@ namespace SBPC3
             QRCoder.AsciiQRCode ascii = new QRCoder.AsciiQRCode(qRCode);
             // Draws one character per module, "1" for dark and "0" for light, with "-" separating
             // rows instead of line breaks.
-            string tx = ascii.GetGraphic(1, "1", "0", "-");
-            return tx;
+            return ascii.GetGraphic(1, "1", "0", "-");
         }
     }
 }
