@@ -46,10 +46,10 @@ namespace SBPC3
                                         using (FileStream fs = System.IO.File.Open(filepath, FileMode.Create, FileAccess.ReadWrite))
                                         {
                                             fs.Write(Encoding.Default.GetBytes(xml), 0, Encoding.Default.GetBytes(xml).Length);
-                                            string installmessage = "该文件由SmartBatchPlot（SBP）CAD批量打印软件生成，可以删除。";
+                                            string notemessage = "该文件由SmartBatchPlot（SBP）CAD批量打印软件生成，可以删除。";
                                             // A note file is written beside the target, named
                                             // after its full path with "TEM" appended.
-                                            System.IO.File.WriteAllText(filepath + "TEM", installmessage, Encoding.UTF8);
+                                            System.IO.File.WriteAllText(filepath + "TEM", notemessage, Encoding.UTF8);
                                             fs.Close();
                                         }
                                     }
@@ -91,8 +91,8 @@ namespace SBPC3
                                         fs.Write(BitConverter.GetBytes(xmllen), 0, 4);
                                         fs.Write(BitConverter.GetBytes(compressedBytes.Length), 0, 4);
                                         ds.Write(Encoding.Default.GetBytes(xml), 0, Encoding.Default.GetBytes(xml).Length);
-                                        string installmessage = "该文件由SmartBatchPlot（SBP）CAD批量打印软件生成，可以删除。";
-                                        System.IO.File.WriteAllText(filepath + "TEM", installmessage, Encoding.UTF8);
+                                        string notemessage = "该文件由SmartBatchPlot（SBP）CAD批量打印软件生成，可以删除。";
+                                        System.IO.File.WriteAllText(filepath + "TEM", notemessage, Encoding.UTF8);
                                     }
                                     fs.Close();
                                 }
